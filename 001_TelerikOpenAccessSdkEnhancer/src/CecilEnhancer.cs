@@ -7,7 +7,6 @@ namespace Telerik.OpenAccess.Sdk.Enhancer {
     using Mono.Cecil.Cil;
     using System.Reflection;
     using Mono.Cecil.Pdb;
-    using Telerik.OpenAccess.RT.Utility;
     using Telerik.OpenAccess.RT;
 
     internal class CecilEnhancer {

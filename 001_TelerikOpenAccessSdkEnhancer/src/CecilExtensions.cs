@@ -50,6 +50,10 @@ namespace Telerik.OpenAccess.Sdk.Enhancer {
             return typeref.FullName.Equals(otherref.FullName);
         }
 
+        public static TypeReference GetReturnType(this MethodReference methodref) {
+            return methodref.ReturnType;
+        }
+
         public static bool CompareTo(this MethodReference typeref, MethodReference otheref) {
             return typeref.FullName.Equals(otheref.FullName);
         }

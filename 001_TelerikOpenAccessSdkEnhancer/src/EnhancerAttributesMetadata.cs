@@ -2,10 +2,6 @@ using System;
 using Mono.Cecil;
 using Telerik.OpenAccess.RT;
 using Telerik.OpenAccess.RT.OID;
-using Telerik.OpenAccess.RT.Type;
-using Telerik.OpenAccess.SDK.Common;
-using Telerik.OpenAccess.SDK.Common.Attributes;
-using Telerik.OpenAccess.SDK.Common.Mapping.IDReflection;
 
 namespace Telerik.OpenAccess.Sdk.Enhancer
 {

@@ -49,11 +49,7 @@ namespace Telerik.OpenAccess.Sdk.Enhancer
                 AppDomainSetup setup = new AppDomainSetup();
                 setup.LoaderOptimization = System.LoaderOptimization.SingleDomain;
 
-                string basepath = Path.GetDirectoryName(this.GetType().Assembly.CodeBase);
-                if (basepath.StartsWith(@"file:\"))
-                    basepath = basepath.Substring(6);
-                if (String.Compare(basepath.Substring(1, 1), ":") != 0)
-                    basepath = @"\\" + basepath;
+                string basepath = Path.GetDirectoryName(new Uri(this.GetType().Assembly.CodeBase).LocalPath);
                 setup.ApplicationBase = basepath;
                 setup.ConfigurationFile = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile;
 

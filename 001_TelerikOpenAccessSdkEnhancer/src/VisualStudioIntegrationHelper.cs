@@ -5,8 +5,6 @@ using Mono.Cecil.Cil;
 using Mono.Cecil;
 
 using Telerik.OpenAccess.RT;
-using Telerik.OpenAccess.DO;
-using Telerik.OpenAccess.ConnectionStrings;
 using Telerik.OpenAccess;
 using Telerik.OpenAccess.Sdk.Enhancer;
 using System.Reflection;
