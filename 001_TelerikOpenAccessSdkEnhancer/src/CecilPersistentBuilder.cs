@@ -51,7 +51,7 @@ namespace Telerik.OpenAccess.Sdk.Enhancer {
         private readonly Dictionary<string, MethodDefinition> getters = new Dictionary<string, MethodDefinition>();
         private readonly Dictionary<string, MethodDefinition> setters = new Dictionary<string, MethodDefinition>();
         private readonly Dictionary<TypeDefinition, List<FieldDefinition>> persistentFields = new Dictionary<TypeDefinition, List<FieldDefinition>>();
-        private readonly List<MethodDefinition> accessors = new List<MethodDefinition>();
+        private readonly HashSet<MethodDefinition> accessors = new HashSet<MethodDefinition>();
 
         /// <summary>
         /// Imports the runtime types and members that the generated code uses, and initializes the
