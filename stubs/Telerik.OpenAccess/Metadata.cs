@@ -183,7 +183,7 @@ namespace Telerik.OpenAccess.Metadata
                     }
                     DefaultFetchGroupAttribute fetch = (DefaultFetchGroupAttribute)Attribute.GetCustomAttribute(field, typeof(DefaultFetchGroupAttribute));
                     LoadBehavior loading = fetch == null ? LoadBehavior.Default : fetch.IsInDefaultFetchGroup ? LoadBehavior.Eager : LoadBehavior.Lazy;
-                    metaType.Members.Add(CreateMember(field.Name, identity.Contains(field.Name), field.Name == persistent.VersionField,
+                    metaType.Members.Add(CreateMember(field.Name, identity.Contains(field.Name), field.Name == (persistent.VersionField ?? "").Trim(),
                         field.IsDefined(typeof(SerializeToBlobAttribute), false), loading));
                 }
                 if (type.IsInterface)
