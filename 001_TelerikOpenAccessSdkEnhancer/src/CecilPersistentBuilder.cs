@@ -81,18 +81,37 @@ namespace Telerik.OpenAccess.Sdk.Enhancer {
         /// methods with the field's access, the getter returning the value, the setter taking it.
         /// </summary>
         public void AddFunctionsDefinitions(TypeDefinition typedef) {
-            List<FieldDefinition> fields = new List<FieldDefinition>();
-            foreach (FieldDefinition field in typedef.Fields) {
-                if (field.IsStatic || field.IsLiteral || Metadata.IsTransient(field)) {
-                    continue;
-                }
-                fields.Add(field);
+            List<FieldDefinition> fields = GetPersistentFields(typedef);
+            foreach (FieldDefinition field in fields) {
                 getters[field.FullName] = AddAccessor(typedef, field, "OpenAccessGet_", field.FieldType);
                 MethodDefinition setter = AddAccessor(typedef, field, "OpenAccessSet_", TypeOfVoid);
                 setter.Parameters.Add(new ParameterDefinition("value", ParameterAttributes.None, field.FieldType));
                 setters[field.FullName] = setter;
             }
             persistentFields[typedef] = fields;
+        }
+
+        private List<FieldDefinition> GetPersistentFields(TypeDefinition typedef) {
+            List<FieldDefinition> fields = new List<FieldDefinition>();
+            foreach (FieldDefinition field in typedef.Fields) {
+                if (!field.IsStatic && !field.IsLiteral && !Metadata.IsTransient(field)) {
+                    fields.Add(field);
+                }
+            }
+            return fields;
+        }
+
+        /// <summary>
+        /// The persistent fields of the type's persistent base classes, those of the topmost first.
+        /// </summary>
+        private List<FieldDefinition> GetInheritedFields(TypeDefinition typedef) {
+            List<FieldDefinition> fields = new List<FieldDefinition>();
+            for (TypeDefinition type = typedef.BaseType == null ? null : typedef.BaseType.Resolve(); type != null; type = type.BaseType == null ? null : type.BaseType.Resolve()) {
+                if (Metadata.IsPersistent(type)) {
+                    fields.InsertRange(0, GetPersistentFields(type));
+                }
+            }
+            return fields;
         }
 
         private MethodDefinition AddAccessor(TypeDefinition typedef, FieldDefinition field, string prefix, TypeReference returnType) {
@@ -119,7 +138,8 @@ namespace Telerik.OpenAccess.Sdk.Enhancer {
         /// Fills the type's accessors and registers the type with the runtime. The call that
         /// receives the list of all persistent types first makes each of them that has no
         /// persistent base class implement the persistence-capable interface, so that the state
-        /// manager field exists before any accessor needs it. Value types get plain accessors.
+        /// manager field exists before any accessor needs it. Value types get plain accessors. The
+        /// type's own fields are numbered after the inherited ones, and it registers them all.
         /// </summary>
         public void Enhance(TypeDefinition typedef, List<TypeDefinition> persistentTypes) {
             if (persistentTypes != null) {
@@ -132,8 +152,10 @@ namespace Telerik.OpenAccess.Sdk.Enhancer {
 
             PCInfo info = Metadata.GetPCInfo(typedef, ModuleDefinition);
             FieldReference stateManager = typedef.IsValueType ? null : GetStateManagerField(typedef);
-            List<FieldDefinition> fields = persistentFields[typedef];
-            for (int number = 0; number < fields.Count; number++) {
+            List<FieldDefinition> fields = GetInheritedFields(typedef);
+            int inherited = fields.Count;
+            fields.AddRange(persistentFields[typedef]);
+            for (int number = inherited; number < fields.Count; number++) {
                 FieldDefinition field = fields[number];
 
                 MethodDefinition getter = getters[field.FullName];

@@ -16,7 +16,8 @@ namespace Telerik.OpenAccess.RT
 
     /// <summary>
     /// Receives the field reads and writes of an attached persistent object. The field number is
-    /// the index into the field names that the class registered.
+    /// the index into the field names that the class registered. A class registers the fields of its
+    /// persistent base classes first, those of the topmost base first, and its own fields last.
     /// </summary>
     public interface StateManager
     {

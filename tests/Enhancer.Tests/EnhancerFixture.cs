@@ -79,7 +79,8 @@ namespace OpenAccessEnhancer.Tests
         /// <summary>
         /// The customer of the enhanced model with a recording state manager attached: a property
         /// write, a write from another class, a change through the struct field's address, a write
-        /// of the transient field and a read of the lazy field.
+        /// of the transient field and a read of the lazy field; then, on a derived instance, a write
+        /// of an inherited field and of its own field.
         /// </summary>
         [Serializable]
         private class ModelProbe
@@ -101,6 +102,11 @@ namespace OpenAccessEnhancer.Tests
                 PersistentClassInfo info = PersistentClassesRegistry.Lookup(type);
                 stateManager.Log.Add("fields=" + string.Join(",", info.FieldNames));
                 stateManager.Log.Add("identity=" + string.Join(",", info.IdentityFieldNames) + " version=" + info.VersionFieldName);
+                Type derived = model.GetType("Model.PreferredCustomer");
+                object preferred = Activator.CreateInstance(derived);
+                ((PersistenceCapable)preferred).ReplaceStateManager(stateManager);
+                derived.GetProperty("Name").SetValue(preferred, "Cy");
+                derived.GetProperty("Discount").SetValue(preferred, 5);
                 AppDomain.CurrentDomain.SetData("log", string.Join(" ", stateManager.Log));
             }
         }
@@ -120,6 +126,6 @@ namespace OpenAccessEnhancer.Tests
             }
         }
 
-        public const string TrackedLog = "dirty:name dirty:name dirty:address load:notes fields=id,version,name,address,notes identity=id version=version";
+        public const string TrackedLog = "dirty:name dirty:name dirty:address load:notes fields=id,version,name,address,notes identity=id version=version dirty:name dirty:discount";
     }
 }

@@ -40,7 +40,7 @@ namespace OpenAccessEnhancer.Tests
         [Fact]
         public void AnAssemblyWithoutPersistentClassesGivesAWarning()
         {
-            string model = CopyModel(m => m.GetType("Model.Customer").CustomAttributes.Clear());
+            string model = CopyModel(m => m.Types.ToList().ForEach(t => t.CustomAttributes.Clear()));
 
             ArrayList messages = Enhancer.Run(Settings(model));
 

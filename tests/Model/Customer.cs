@@ -45,6 +45,18 @@ namespace Model
         }
     }
 
+    [Persistent]
+    public class PreferredCustomer : Customer
+    {
+        private int discount;
+
+        public int Discount
+        {
+            get { return discount; }
+            set { discount = value; }
+        }
+    }
+
     public static class CustomerEditor
     {
         public static void Rename(Customer customer, string name)
@@ -66,7 +78,9 @@ namespace Model
             customer.Members.Add(new MetaPrimitiveMember { Name = "name" });
             customer.Members.Add(new MetaPrimitiveMember { Name = "address" });
             customer.Members.Add(new MetaPrimitiveMember { Name = "notes", LoadingBehavior = LoadBehavior.Lazy });
-            return new List<MetaPersistentType> { customer };
+            MetaPersistentType preferred = new MetaPersistentType { FullName = typeof(PreferredCustomer).FullName };
+            preferred.Members.Add(new MetaPrimitiveMember { Name = "discount" });
+            return new List<MetaPersistentType> { customer, preferred };
         }
     }
 }
