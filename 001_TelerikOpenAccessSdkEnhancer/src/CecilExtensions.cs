@@ -129,9 +129,9 @@ namespace Telerik.OpenAccess.Sdk.Enhancer {
 
         public static void Emit(this MethodDefinition md, Mono.Cecil.Cil.OpCode opCode, uint value) {
             Mono.Cecil.Cil.ILProcessor procesor = GetProcessor(md);
-            // The uint is widened to long so the value is kept as unsigned, for example 4000000000
-            // stays positive, and the long operand overload of Create is used.
-            procesor.Append(procesor.Create(opCode, (long)value));
+            // The 32-bit constant opcodes take an int operand: the uint keeps its bits, so 4000000000
+            // loads as the same 32-bit value.
+            procesor.Append(procesor.Create(opCode, unchecked((int)value)));
         }
 
         public static void Emit(this MethodDefinition md, Mono.Cecil.Cil.OpCode opCode, MethodReference value) {

@@ -25,10 +25,19 @@ namespace Telerik.OpenAccess.Sdk.Enhancer
 		}
 
 		/// <summary>
-		/// Needed so the exception can be deserialized when it crosses an application domain.
+		/// Needed so the exception, with its error object, can be deserialized when it crosses an
+		/// application domain.
 		/// </summary>
 		protected EnhancerException(System.Runtime.Serialization.SerializationInfo serializationInfo, System.Runtime.Serialization.StreamingContext context) : base (serializationInfo, context)
-		{}
+		{
+			this.error = (EnhancerError)serializationInfo.GetValue("error", typeof(EnhancerError));
+		}
+
+		public override void GetObjectData(System.Runtime.Serialization.SerializationInfo info, System.Runtime.Serialization.StreamingContext context)
+		{
+			base.GetObjectData(info, context);
+			info.AddValue("error", this.error);
+		}
 		
 		private readonly EnhancerError error;
 

@@ -59,9 +59,10 @@ namespace Telerik.OpenAccess.Sdk.Enhancer
             CopyFilesForEnhancment();
             
             Assembly inAssembly = null;
-            // The resolve handler is stopped only on the normal path; an exception thrown in
-            // between leaves it running.
+            // The resolve handler is stopped also when an exception is thrown in between.
             assemblyLoader.StartResolveHandler();
+            try
+            {
             if (inAssembly == null) inAssembly = LoadAssembly(inAssembly);
             // The fluent metadata type is looked up by its full assembly-qualified name, so the
             // version and public key token must match what is loaded.
@@ -101,8 +102,11 @@ namespace Telerik.OpenAccess.Sdk.Enhancer
                     }
                 }
             }
-
-            assemblyLoader.StopResolveHandler();
+            }
+            finally
+            {
+                assemblyLoader.StopResolveHandler();
+            }
 
             
 		}

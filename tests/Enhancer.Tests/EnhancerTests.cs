@@ -89,5 +89,24 @@ namespace OpenAccessEnhancer.Tests
 
             Assert.Equal(1, Enhancer.ConsoleRun(settings));
         }
+
+        [Fact]
+        public void AnUnsignedConstantIsEmittedWithItsBits()
+        {
+            ModuleDefinition module = ModuleDefinition.CreateModule("Constant", ModuleKind.Dll);
+            TypeDefinition type = new TypeDefinition("", "Constant", TypeAttributes.Public | TypeAttributes.Abstract | TypeAttributes.Sealed, module.TypeSystem.Object);
+            MethodDefinition method = new MethodDefinition("Get", MethodAttributes.Public | MethodAttributes.Static, module.TypeSystem.UInt32);
+            type.Methods.Add(method);
+            module.Types.Add(type);
+            System.Reflection.MethodInfo emit = typeof(EnhancerSettings).Assembly.GetType("Telerik.OpenAccess.Sdk.Enhancer.CecilExtensions")
+                .GetMethod("Emit", new[] { typeof(MethodDefinition), typeof(Mono.Cecil.Cil.OpCode), typeof(uint) });
+
+            emit.Invoke(null, new object[] { method, Mono.Cecil.Cil.OpCodes.Ldc_I4, 4000000000u });
+            method.Body.GetILProcessor().Append(method.Body.GetILProcessor().Create(Mono.Cecil.Cil.OpCodes.Ret));
+            MemoryStream image = new MemoryStream();
+            module.Write(image);
+
+            Assert.Equal(4000000000u, System.Reflection.Assembly.Load(image.ToArray()).GetType("Constant").GetMethod("Get").Invoke(null, null));
+        }
     }
 }
