@@ -54,8 +54,8 @@ namespace Telerik.OpenAccess.Sdk.Enhancer {
             return methodref.ReturnType;
         }
 
-        public static bool CompareTo(this MethodReference typeref, MethodReference otheref) {
-            return typeref.FullName.Equals(otheref.FullName);
+        public static bool CompareTo(this MethodReference methodref, MethodReference otherref) {
+            return methodref.FullName.Equals(otherref.FullName);
         }
 
         /// <summary>
@@ -96,67 +96,67 @@ namespace Telerik.OpenAccess.Sdk.Enhancer {
         /// order.
         /// </summary>
         public static void Emit(this MethodDefinition md, Mono.Cecil.Cil.OpCode opCode) {
-            Mono.Cecil.Cil.ILProcessor procesor = GetProcessor(md);
-            procesor.Append(procesor.Create(opCode));
+            Mono.Cecil.Cil.ILProcessor processor = GetProcessor(md);
+            processor.Append(processor.Create(opCode));
         }
 
         public static void Emit(this MethodDefinition md, Mono.Cecil.Cil.OpCode opCode, FieldReference value) {
-            Mono.Cecil.Cil.ILProcessor procesor = GetProcessor(md);
-            procesor.Append(procesor.Create(opCode, value));
+            Mono.Cecil.Cil.ILProcessor processor = GetProcessor(md);
+            processor.Append(processor.Create(opCode, value));
         }
 
         public static void AddSequencePoint(this MethodDefinition md, Mono.Cecil.Cil.SequencePoint sequencePoint) {
-            Mono.Cecil.Cil.ILProcessor procesor = GetProcessor(md);
-            Mono.Cecil.Cil.Instruction noop = procesor.Create(Mono.Cecil.Cil.OpCodes.Nop);
+            Mono.Cecil.Cil.ILProcessor processor = GetProcessor(md);
+            Mono.Cecil.Cil.Instruction noop = processor.Create(Mono.Cecil.Cil.OpCodes.Nop);
             noop.SequencePoint = sequencePoint;
-            procesor.Append(noop);
+            processor.Append(noop);
         }
 
         public static void Emit(this MethodDefinition md, Mono.Cecil.Cil.OpCode opCode, byte value) {
-            Mono.Cecil.Cil.ILProcessor procesor = GetProcessor(md);
-            procesor.Append(procesor.Create(opCode, value));
+            Mono.Cecil.Cil.ILProcessor processor = GetProcessor(md);
+            processor.Append(processor.Create(opCode, value));
         }
 
         public static void Emit(this MethodDefinition md, Mono.Cecil.Cil.OpCode opCode, string value) {
-            Mono.Cecil.Cil.ILProcessor procesor = GetProcessor(md);
-            procesor.Append(procesor.Create(opCode, value));
+            Mono.Cecil.Cil.ILProcessor processor = GetProcessor(md);
+            processor.Append(processor.Create(opCode, value));
         }
 
         public static void Emit(this MethodDefinition md, Mono.Cecil.Cil.OpCode opCode, int value) {
-            Mono.Cecil.Cil.ILProcessor procesor = GetProcessor(md);
-            procesor.Append(procesor.Create(opCode, value));
+            Mono.Cecil.Cil.ILProcessor processor = GetProcessor(md);
+            processor.Append(processor.Create(opCode, value));
         }
 
         public static void Emit(this MethodDefinition md, Mono.Cecil.Cil.OpCode opCode, uint value) {
-            Mono.Cecil.Cil.ILProcessor procesor = GetProcessor(md);
+            Mono.Cecil.Cil.ILProcessor processor = GetProcessor(md);
             // The 32-bit constant opcodes take an int operand: the uint keeps its bits, so 4000000000
             // loads as the same 32-bit value.
-            procesor.Append(procesor.Create(opCode, unchecked((int)value)));
+            processor.Append(processor.Create(opCode, unchecked((int)value)));
         }
 
         public static void Emit(this MethodDefinition md, Mono.Cecil.Cil.OpCode opCode, MethodReference value) {
-            Mono.Cecil.Cil.ILProcessor procesor = GetProcessor(md);
-            procesor.Append(procesor.Create(opCode, value));
+            Mono.Cecil.Cil.ILProcessor processor = GetProcessor(md);
+            processor.Append(processor.Create(opCode, value));
         }
 
         public static void Emit(this MethodDefinition md, Mono.Cecil.Cil.OpCode opCode, TypeReference value) {
-            Mono.Cecil.Cil.ILProcessor procesor = GetProcessor(md);
-            procesor.Append(procesor.Create(opCode, value));
+            Mono.Cecil.Cil.ILProcessor processor = GetProcessor(md);
+            processor.Append(processor.Create(opCode, value));
         }
 
         public static void Emit(this MethodDefinition md, Mono.Cecil.Cil.OpCode opCode, Mono.Cecil.Cil.Instruction value) {
-            Mono.Cecil.Cil.ILProcessor procesor = GetProcessor(md);
-            procesor.Append(procesor.Create(opCode, value));
+            Mono.Cecil.Cil.ILProcessor processor = GetProcessor(md);
+            processor.Append(processor.Create(opCode, value));
         }
 
         public static void Emit(this MethodDefinition md, Mono.Cecil.Cil.OpCode opCode, Mono.Cecil.Cil.Instruction[] value) {
-            Mono.Cecil.Cil.ILProcessor procesor = GetProcessor(md);
-            procesor.Append(procesor.Create(opCode, value));
+            Mono.Cecil.Cil.ILProcessor processor = GetProcessor(md);
+            processor.Append(processor.Create(opCode, value));
         }
 
         public static void Emit(this MethodDefinition md, Mono.Cecil.Cil.OpCode opCode, Mono.Cecil.Cil.VariableDefinition value) {
-            Mono.Cecil.Cil.ILProcessor procesor = GetProcessor(md);
-            procesor.Append(procesor.Create(opCode, value));
+            Mono.Cecil.Cil.ILProcessor processor = GetProcessor(md);
+            processor.Append(processor.Create(opCode, value));
         }
 
         private static Mono.Cecil.Cil.ILProcessor GetProcessor(MethodDefinition md) {
@@ -174,7 +174,7 @@ namespace Telerik.OpenAccess.Sdk.Enhancer {
         public static MethodDefinition GetDefaultCtor(this TypeDefinition typedef) {
             foreach (MethodDefinition methoddef in typedef.Methods) {
                 if (methoddef.IsConstructor && methoddef.Parameters.Count == 0 && !methoddef.IsStatic) {
-                    return methoddef.Resolve();
+                    return methoddef;
                 }
             }
             return null;
@@ -183,7 +183,7 @@ namespace Telerik.OpenAccess.Sdk.Enhancer {
         public static MethodDefinition GetStaticCtor(this TypeDefinition typedef) {
             foreach (MethodDefinition methoddef in typedef.Methods) {
                 if (methoddef.IsConstructor && methoddef.IsStatic) {
-                    return methoddef.Resolve();
+                    return methoddef;
                 }
             }
             return null;
@@ -211,7 +211,7 @@ namespace Telerik.OpenAccess.Sdk.Enhancer {
                             continue;
                         bool same = true;
                         for (int i = 0; i < param.Length; i++) {
-                            if (param[i].Name != ((ParameterReference)methoddef.Parameters[i]).ParameterType.Name) {
+                            if (param[i].Name != methoddef.Parameters[i].ParameterType.Name) {
                                 same = false;
                             }
                         }
@@ -273,7 +273,7 @@ namespace Telerik.OpenAccess.Sdk.Enhancer {
                             continue;
                         bool same = true;
                         for (int i = 0; i < param.Length; i++) {
-                            if (param[i].Name != ((ParameterReference)methoddef.Parameters[i]).ParameterType.Name) {
+                            if (param[i].Name != methoddef.Parameters[i].ParameterType.Name) {
                                 same = false;
                             }
                         }
