@@ -22,7 +22,7 @@ namespace Telerik.OpenAccess.Sdk.Enhancer {
         public IEnhancerMetadata Metadata { get; set; }
         public CecilPersistentBuilder PersistentBuilder { get; set; }
         public EnhancerErrorList Errors { get; set; }
-        public StrongNameKeyPair StrongKeyValuePair { get; set; }
+        public StrongNameKeyPair StrongNameKeyPair { get; set; }
         public List<String> ReferencedAssemblies { get; set; }
         public int VerboseMode { get; set; }
 
@@ -236,7 +236,7 @@ namespace Telerik.OpenAccess.Sdk.Enhancer {
 
             // Do the work
             for (int i = 0; i < loopList.Count; i++) {
-                TypeDefinition typedef = (TypeDefinition)loopList[i];
+                TypeDefinition typedef = loopList[i];
                 if (DBG.Enabled) {
                     DBG.Write("Enhancing class: '" + typedef.FullName + "'");
                 }
@@ -321,15 +321,14 @@ namespace Telerik.OpenAccess.Sdk.Enhancer {
                 writerparams.SymbolWriterProvider = new PdbWriterProvider();
                 writerparams.WriteSymbols = true;
             }
-            if (StrongKeyValuePair != null) {
-                writerparams.StrongNameKeyPair = StrongKeyValuePair;
+            if (StrongNameKeyPair != null) {
+                writerparams.StrongNameKeyPair = StrongNameKeyPair;
             } else {
                 // Without a key pair the rewritten image cannot be re-signed, so the public key is
                 // removed and the output is written unsigned instead of carrying an invalid
                 // signature.
                 if ((ModuleDefinition.Attributes & ModuleAttributes.StrongNameSigned) != 0) {
-                    var ass = ModuleDefinition.Assembly;
-                    var assName = ass.Name;
+                    var assName = ModuleDefinition.Assembly.Name;
                     assName.HasPublicKey = false;
                     assName.PublicKey = new byte[0];
                 }
@@ -370,13 +369,13 @@ namespace Telerik.OpenAccess.Sdk.Enhancer {
 
             if (PersistentClassesRegistry.Version != assumedVersion) {
                 var api = typeof(PersistentClassesRegistry).Assembly;
-                var type = "The assembly '" + ModuleDefinition.Assembly.Name + "' (loaded from '" +
+                var message = "The assembly '" + ModuleDefinition.Assembly.Name + "' (loaded from '" +
                     SourceAssemblyFileName + "') was enhanced with version " + assumedVersion + " of the API assembly '" + api +
                     "'. The API assembly that was loaded from '" + api.CodeBase + "' features version " + PersistentClassesRegistry.Version + " and is not compatible. You need to rebuild '" +
                     ModuleDefinition.Assembly.Name + "'.";
                 // A version mismatch is reported by exception, not by a false return. False means
                 // only that the assembly was never enhanced.
-                throw new EntryPointNotFoundException(type);
+                throw new EntryPointNotFoundException(message);
             }
 
             return true;

@@ -1,5 +1,3 @@
-#if !SILVERLIGHT
-#endif
 using System;
 using System.Collections;
 using System.Reflection;
@@ -91,7 +89,7 @@ namespace Telerik.OpenAccess.Sdk.Enhancer
 		public void CrossDomainRun()
 		{
             AssemblyLoader assemblyLoader = new AssemblyLoader(settings.ReferencedAssemblies, Path.GetDirectoryName(settings.OutAssemblyFileName));
-            //S22 Multithreading issue with shared member
+            //Multithreading issue with shared member
             instanceErrors = new EnhancerErrorList();
 
             if (debug)
@@ -208,7 +206,7 @@ namespace Telerik.OpenAccess.Sdk.Enhancer
                     AddMessage(ex.Message, EnhancerError.MessageType.TypeWarning, "EnhancedAssemblyBuilder.EnhanceAssemblyKeyFileProtected");
                     snkp = null;
                 }
-                enhancer.StrongKeyValuePair = snkp;
+                enhancer.StrongNameKeyPair = snkp;
             }
             return enhancer.ProcessAssembly();
         }
