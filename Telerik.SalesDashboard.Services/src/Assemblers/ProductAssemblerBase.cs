@@ -50,8 +50,7 @@ namespace Telerik.SalesDashboard.Services.Assemblers
 			var dto = new ProductDto();
 			// The DTO carries the entity's ORM object key in converted form so that it can later
 			// be linked back to the same record.
-			ObjectKey tempKey = KeyUtility.Instance.Create(entity);
-			dto.DtoKey = KeyUtility.Instance.Convert(tempKey);
+			dto.DtoKey = KeyUtility.Instance.Convert(KeyUtility.Instance.Create(entity));
 			dto.ProductID = entity.ProductID;
 			dto.ProductName = entity.ProductName;
 			dto.SupplierID = entity.SupplierID;
