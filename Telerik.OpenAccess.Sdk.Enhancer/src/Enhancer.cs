@@ -121,8 +121,6 @@ namespace Telerik.OpenAccess.Sdk.Enhancer
 			// No need to load the assembly here; it is loaded only when a mapping source needs it.
 			Assembly inAssembly = null;
 
-			AssemblyLoader thisDomainRunAssemblyLoader = assemblyLoader;
-
 			// The resolve handler has to be active before any mapping source loads the assembly;
 			// the finally block always stops it.
 			assemblyLoader.StartResolveHandler();
@@ -232,7 +230,7 @@ namespace Telerik.OpenAccess.Sdk.Enhancer
 			}
 			finally
 			{
-				thisDomainRunAssemblyLoader.StopResolveHandler();
+				assemblyLoader.StopResolveHandler();
 				inAssembly = null;
 
 				// On failure the backups are copied back over the outputs; the PDB is restored

@@ -16,7 +16,7 @@ namespace Telerik.OpenAccess.Sdk.Enhancer
 		public override PCInfo GetPCInfo(TypeDefinition type, ModuleDefinition module)
 		{
 			PCInfo.IDType idType = PCInfo.IDType.OpenaccessInternal;
-			TypeDefinition idType1 = null;
+			TypeDefinition idClass = null;
 			FieldDefinition[] idFields = new FieldDefinition[0];
 			FieldDefinition versionField = null;
 
@@ -28,37 +28,37 @@ namespace Telerik.OpenAccess.Sdk.Enhancer
 				String userDefinedIdName = attribute.GetPropertyValue<string>( "IdentityClassName" );
 				// specific user defined class
 				// declaring it directly?
-				idType1 = attribute.GetPropertyValue<TypeDefinition>( "Identity" );
+				idClass = attribute.GetPropertyValue<TypeDefinition>( "Identity" );
                 
 				// declared by name?
-				if ( idType1 == null && !String.IsNullOrEmpty( userDefinedIdName ) )
+				if ( idClass == null && !String.IsNullOrEmpty( userDefinedIdName ) )
 				{
 					userDefinedIdName = userDefinedIdName.Trim();
 					TypeReference id;
 					// is it in the same library?
 					if ( (id = module.GetType(userDefinedIdName)) != null )
 					{
-						idType1 = id.Resolve();
+						idClass = id.Resolve();
 					}
 					else if ( module.TryGetTypeReference( userDefinedIdName, out id ) )
 					{
-						idType1 = id.Resolve();
+						idClass = id.Resolve();
 					}
 					// Just incase they used the 'famous' + and used .NET representation of it
-					else if ( (idType1 = module.GetType( userDefinedIdName.Replace( '+', '/' ) )) == null )
+					else if ( (idClass = module.GetType( userDefinedIdName.Replace( '+', '/' ) )) == null )
 					{
 						// It could be in another library, let's use the Type loader. This requires
 						// a reference inclusion. 
 						Type testType = TypeResolver.ResolveTypeName( userDefinedIdName, false );
 						if ( testType != null)
-							idType1 = module.Import( testType ).Resolve();
+							idClass = module.Import( testType ).Resolve();
 						else
 							throw new EnhancerException( "Cannot find identity class with specified name: '" + userDefinedIdName + "' (name is specified in the Persistent attribute of type '" + type.FullName + "')." );
 					}
 
 				}
                 
-				if ( idType1 != null)
+				if ( idClass != null)
 				{
 					idType = PCInfo.IDType.UserDefined;
 				}
@@ -83,7 +83,7 @@ namespace Telerik.OpenAccess.Sdk.Enhancer
 							}
 						}
 						idType = PCInfo.IDType.MultipleField;
-						idType1 = typeOfObjectId;
+						idClass = typeOfObjectId;
 					}
 					else
 					{
@@ -98,13 +98,13 @@ namespace Telerik.OpenAccess.Sdk.Enhancer
 						if ( SingleFieldIdentity.IsSupportedType( idField.FieldType.FullName ) )
 						{
 							Type storageIdType = SingleFieldIdentity.MapFieldType( idField.FieldType.FullName, idField.FullName );
-							idType1 = moduleDefinition.Import( storageIdType ).Resolve();
+							idClass = moduleDefinition.Import( storageIdType ).Resolve();
 							idType = PCInfo.IDType.SingleField;
 						}
 						else
 						{
 							idType = PCInfo.IDType.MultipleField;
-							idType1 = typeOfObjectId;
+							idClass = typeOfObjectId;
 						}
 					}
 				}
@@ -123,7 +123,7 @@ namespace Telerik.OpenAccess.Sdk.Enhancer
 					}
 				}
 			}
-			return new PCInfo( idType, idType1, idFields, versionField );
+			return new PCInfo( idType, idClass, idFields, versionField );
 		}
 	
 		public override bool IsPersistent(TypeReference typeref)
@@ -196,7 +196,7 @@ namespace Telerik.OpenAccess.Sdk.Enhancer
 					}
 					if ( customAttribute.ConstructorArguments.Count == 1 )
 					{
-						CustomAttributeArgument argument = (CustomAttributeArgument) customAttribute.ConstructorArguments[ 0 ];
+						CustomAttributeArgument argument = customAttribute.ConstructorArguments[ 0 ];
 						if ( argument.Type.FullName.Equals( typeof(bool).FullName) )
 						{
 							return (bool) argument.Value;

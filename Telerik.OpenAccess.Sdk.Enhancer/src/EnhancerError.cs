@@ -174,7 +174,7 @@ namespace Telerik.OpenAccess.Sdk.Enhancer
         {
             get
             {
-                return this.msgType == EnhancerError.MessageType.TypeWarning ? true : false;
+                return this.msgType == EnhancerError.MessageType.TypeWarning;
             }
         }
 
@@ -182,7 +182,7 @@ namespace Telerik.OpenAccess.Sdk.Enhancer
         {
             get
             {
-                return this.msgType == EnhancerError.MessageType.TypeInfo ? true : false;
+                return this.msgType == EnhancerError.MessageType.TypeInfo;
             }
         }
           
@@ -190,7 +190,7 @@ namespace Telerik.OpenAccess.Sdk.Enhancer
         {
             get
             {
-                return this.msgType == EnhancerError.MessageType.TypeError ? true : false;
+                return this.msgType == EnhancerError.MessageType.TypeError;
             }
         }
 
@@ -232,32 +232,32 @@ namespace Telerik.OpenAccess.Sdk.Enhancer
         
 		public override string ToString()
 		{
-			string errSrt = "";
+			string prefix = "";
 			switch (msgType)
 			{
 				case MessageType.TypeError:
-					errSrt = "Error: ";
+					prefix = "Error: ";
 					break;
 				case MessageType.TypeWarning:
-					errSrt = "Warning: ";
+					prefix = "Warning: ";
 					break;
 				case MessageType.TypeInfo:
 					break;
 			}
 
-			string cs;
+			string position;
 			if (line != -1 && column != -1)
 			{
-				cs = "(" + line + "," + column + ")";
+				position = "(" + line + "," + column + ")";
 			}
 			else
 			{
-				cs = "";
+				position = "";
 			}
 
 			// Example: "a.cs(3,5): Error: text"; with an empty file name no ": " separator is
 			// added.
-			return fileName + cs + (!string.IsNullOrEmpty(fileName) ? ": " : "") + errSrt + DetailedErrorMessage;
+			return fileName + position + (!string.IsNullOrEmpty(fileName) ? ": " : "") + prefix + DetailedErrorMessage;
 		}
 	}
 }

@@ -56,8 +56,7 @@ namespace Telerik.OpenAccess.Sdk.Enhancer
 		/// </summary>
 		internal void AddLocation(EnhancerError error, Instruction instr)
 		{
-			Instruction first = instr;
-			Instruction temp = first;
+			Instruction temp = instr;
 			do
 			{
 				//look upwards
@@ -72,7 +71,7 @@ namespace Telerik.OpenAccess.Sdk.Enhancer
 				temp = temp.Previous;
 			} while (temp != null);
 			
-			temp = first;
+			temp = instr;
 			do
 			{
 				//look downwards, exactly the same

@@ -66,8 +66,8 @@ namespace Telerik.OpenAccess.Sdk.Enhancer
             if (inAssembly == null) inAssembly = LoadAssembly(inAssembly);
             // The fluent metadata type is looked up by its full assembly-qualified name, so the
             // version and public key token must match what is loaded.
-            string fastAssemblyName = "Telerik.OpenAccess.35.Extensions, Version=2015.3.1221.1, Culture=neutral, PublicKeyToken=7ce17eeaf1d59342";
-            string fluentMetadataTypeName = "Telerik.OpenAccess.Metadata.Fluent.FluentMetadataSource, " + fastAssemblyName;
+            string extensionsAssemblyName = "Telerik.OpenAccess.35.Extensions, Version=2015.3.1221.1, Culture=neutral, PublicKeyToken=7ce17eeaf1d59342";
+            string fluentMetadataTypeName = "Telerik.OpenAccess.Metadata.Fluent.FluentMetadataSource, " + extensionsAssemblyName;
             Type fluentMetadataSourceType = Type.GetType(fluentMetadataTypeName);
             
             if (fluentMetadataSourceType == null)
@@ -79,13 +79,13 @@ namespace Telerik.OpenAccess.Sdk.Enhancer
                 int index = loc.LastIndexOf('\\');
                 loc = loc.Substring(0, index);
 
-                string fastAssemblyName2 = loc + "\\..\\bin\\Telerik.OpenAccess.35.Extensions.dll";
-                Assembly.LoadFile(fastAssemblyName2);
+                string extensionsAssemblyPath = loc + "\\..\\bin\\Telerik.OpenAccess.35.Extensions.dll";
+                Assembly.LoadFile(extensionsAssemblyPath);
                 fluentMetadataSourceType = Type.GetType(fluentMetadataTypeName);
             }
-            MethodInfo FromAssemblyInfo = fluentMetadataSourceType.GetMethod("FromAssembly", BindingFlags.Public | BindingFlags.Static);
+            MethodInfo fromAssemblyInfo = fluentMetadataSourceType.GetMethod("FromAssembly", BindingFlags.Public | BindingFlags.Static);
 
-            System.Collections.IEnumerable sources = FromAssemblyInfo.Invoke(null, new Object[] { inAssembly }) as System.Collections.IEnumerable;
+            System.Collections.IEnumerable sources = fromAssemblyInfo.Invoke(null, new Object[] { inAssembly }) as System.Collections.IEnumerable;
 
             // Each metadata source builds its model before validation, and every validation detail
             // is added as an error message.

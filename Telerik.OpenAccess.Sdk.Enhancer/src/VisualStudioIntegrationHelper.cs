@@ -29,9 +29,9 @@ namespace Telerik.OpenAccess.Sdk.Enhancer
         readonly String licenseString;
         readonly List<string> referencedAssemblies;
 
-        public VisualStudioIntegrationHelper(String assembyFileName, int verbose, String cfgFile, List<string> refs, AppDomain parent, String keyFile, String keyContainer, String licenseKey, String licenseString)
+        public VisualStudioIntegrationHelper(String assemblyFileName, int verbose, String cfgFile, List<string> refs, AppDomain parent, String keyFile, String keyContainer, String licenseKey, String licenseString)
         {
-            this.assemblyFileName = assembyFileName;
+            this.assemblyFileName = assemblyFileName;
             this.verbose = verbose;
             this.parentDomain = parent;
             this.configFile = cfgFile;
